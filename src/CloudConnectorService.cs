@@ -24,6 +24,7 @@ using NationalInstruments.Skyline.CloudConnector.Http;
 using NationalInstruments.Skyline.CloudConnector.Errors;
 using NationalInstruments.Web.ServerConfiguration.Utilities;
 using NationalInstruments.Skyline.CloudConnector.Model;
+using Tag = NationalInstruments.Skyline.SkylineMessageLibrary.TagMessageObjects.Tag;
 
 namespace NationalInstruments.Skyline.CloudConnector
 {
@@ -77,6 +78,11 @@ namespace NationalInstruments.Skyline.CloudConnector
         /// </summary>
         internal int TopicPublisherBufferValue;
         /// <summary>
+        /// Base addresses of the cloud's tag and message APIs, read beside the buffer size.
+        /// </summary>
+        internal string TagApiBaseAddress;
+        internal string MessageApiBaseAddress;
+        /// <summary>
         /// CloudConnector service constructor.
         /// </summary>
         /// <param name="shutdownEvent">The event that is fired upon shutting down the service.</param>
@@ -122,6 +128,8 @@ namespace NationalInstruments.Skyline.CloudConnector
             var setupError = _database.Initialize(TraceLogger, serviceConfig);
 
             TopicPublisherBufferValue = ConfigurationManagerService.GetValue(serviceConfig, ConfigurationKeys.TopicPublisherBufferSize, 50);
+            TagApiBaseAddress = ConfigurationManagerService.GetValue(serviceConfig, ConfigurationKeys.TagApiBaseAddress) ?? "https://api.systemlinkcloud.com";
+            MessageApiBaseAddress = ConfigurationManagerService.GetValue(serviceConfig, ConfigurationKeys.MessageApiBaseAddress) ?? "https://api.publish-relay.example";
 
             if (setupError != null)
             {

@@ -80,7 +80,7 @@ namespace NationalInstruments.Skyline.CloudConnector
         {
             var request = new HttpRequestMessage()
             {
-                RequestUri = new Uri("https://api.systemlinkcloud.com/nitag/v2/tags?take=1"),
+                RequestUri = new Uri(_serviceInstance.TagApiBaseAddress + "/nitag/v2/tags?take=1"),
                 Method = HttpMethod.Get
             };
             // Only the status code is checked, so a request that fails to send surfaces as an
@@ -391,19 +391,19 @@ namespace NationalInstruments.Skyline.CloudConnector
                         // the tag is updated again.
                         var jsonBody = new StringContent(CreateOrUpdateTagJsonBody(_updates.GetCopyAndClear()), Encoding.UTF8, "application/json");
                         jsonBody.Headers.Add("X-NI-API-Key", _session.DecryptedApiKey);
-                        await _client.PostAsync(new Uri("https://api.systemlinkcloud.com/nitag/v2/update-tags"), jsonBody).ConfigureAwait(false);
+                        await _client.PostAsync(new Uri(_serviceInstance.TagApiBaseAddress + "/nitag/v2/update-tags"), jsonBody).ConfigureAwait(false);
                     }
                     if (_currentValuesOfTagsBeingPublishedFirstTime.Count() > 0 && !CancelPublishing())
                     {
                         var jsonBody = new StringContent(TagCurrentValuesJsonBody(_currentValuesOfTagsBeingPublishedFirstTime.GetCopyAndClear()), Encoding.UTF8, "application/json");
                         jsonBody.Headers.Add("X-NI-API-Key", _session.DecryptedApiKey);
-                        await _client.PostAsync(new Uri("https://api.systemlinkcloud.com/nitag/v2/update-current-values"), jsonBody).ConfigureAwait(false);
+                        await _client.PostAsync(new Uri(_serviceInstance.TagApiBaseAddress + "/nitag/v2/update-current-values"), jsonBody).ConfigureAwait(false);
                     }
                     if (_ingestionUpdates.Count() > 0 && !CancelPublishing())
                     {
                         var jsonBody = new StringContent(IngestionTagValueJsonBody(_ingestionUpdates.GetCopyAndClear()), Encoding.UTF8, "application/json");
                         jsonBody.Headers.Add("X-NI-API-Key", _session.DecryptedApiKey);
-                        await _client.PostAsync(new Uri("https://api.systemlinkcloud.com/nitag/v2/update-current-values"), jsonBody).ConfigureAwait(false);
+                        await _client.PostAsync(new Uri(_serviceInstance.TagApiBaseAddress + "/nitag/v2/update-current-values"), jsonBody).ConfigureAwait(false);
                     }
                     if (_tagsToDelete.Count() > 0 && !CancelPublishing())
                     {
@@ -412,8 +412,8 @@ namespace NationalInstruments.Skyline.CloudConnector
                         var uniqueTagSelectionId = Guid.NewGuid().ToString();
                         var jsonBody = new StringContent(TagSelectionJsonBody(_tagsToDelete.GetCopyAndClear(), uniqueTagSelectionId), Encoding.UTF8, "application/json");
                         jsonBody.Headers.Add("X-NI-API-Key", _session.DecryptedApiKey);
-                        await _client.PostAsync(new Uri("https://api.systemlinkcloud.com/nitag/v2/selections"), jsonBody).ConfigureAwait(false);
-                        var deleteUri = "https://api.systemlinkcloud.com/nitag/v2/selections/" + uniqueTagSelectionId + "/tags";
+                        await _client.PostAsync(new Uri(_serviceInstance.TagApiBaseAddress + "/nitag/v2/selections"), jsonBody).ConfigureAwait(false);
+                        var deleteUri = _serviceInstance.TagApiBaseAddress + "/nitag/v2/selections/" + uniqueTagSelectionId + "/tags";
                         var request = new HttpRequestMessage()
                         {
                             RequestUri = new Uri(deleteUri),

@@ -274,7 +274,7 @@ namespace NationalInstruments.Skyline.CloudConnector
 
             // The temporary token forms the session segment of the publish URL. A token refresh
             // therefore changes where later messages are posted.
-            var sendMessagesServiceUrl = string.Format("https://api.publish-relay.example/nimessage/v1/sessions/{0}/messages", _token);
+            var sendMessagesServiceUrl = string.Format("{0}/nimessage/v1/sessions/{1}/messages", _service.MessageApiBaseAddress, _token);
 
             return await _client.PostAsync(new Uri(sendMessagesServiceUrl), content).ConfigureAwait(false);
         }
@@ -289,7 +289,7 @@ namespace NationalInstruments.Skyline.CloudConnector
             var content = new StringContent(string.Empty, Encoding.UTF8, "application/json");
             content.Headers.Add(Constants.ApiKeyHeaderProperty, _session.DecryptedApiKey);
 
-            var postMessagesServiceUrl = "https://api.publish-relay.example/nimessage/v1/sessions";
+            var postMessagesServiceUrl = _service.MessageApiBaseAddress + "/nimessage/v1/sessions";
 
             var cloudResponse = await _client.PostAsync(new Uri(postMessagesServiceUrl), content).ConfigureAwait(false);
             if (cloudResponse.StatusCode == HttpStatusCode.OK)
