@@ -115,15 +115,17 @@ namespace Stubs.ServiceHost
             return response == null ? "no service answers web requests" : $"{(int)response.StatusCode} {response.Body}".TrimEnd();
         }
 
-        /// <summary>Sets the shutdown event, lets the service shut down and disposes it.</summary>
+        /// <summary>
+        /// Sets the shutdown event and disposes the container, which lets the service shut down and
+        /// disposes it. A service that never went live is left as it is.
+        /// </summary>
         public void Dispose()
         {
             _shutdownEvent.Set();
             if (_live)
             {
-                _service.Dispose();
+                _container.Dispose();
             }
-            _container?.Dispose();
         }
     }
 }

@@ -319,7 +319,7 @@ namespace NationalInstruments.Skyline.MessageBus
     /// <summary>
     /// The service lifecycle: Initialize asks the configuration service for the sections, hands them
     /// to TrySetConfiguration and, on success, goes live (an error is broadcast to the configuration
-    /// service instead); the shutdown event leads to Shutdown, and Dispose waits for it.
+    /// service instead); the shutdown event leads to Shutdown.
     /// </summary>
     public abstract class ManagedServiceBase : IDisposable
     {
@@ -394,18 +394,19 @@ namespace NationalInstruments.Skyline.MessageBus
             return MessageService.Request(request.ToGenericMessage());
         }
 
+        /// <summary>Once the shutdown event is set, waits for Shutdown before disposing.</summary>
         public void Dispose()
         {
+            if (_shutdownThread.IsAlive && _shutdownEvent.WaitOne(0))
+            {
+                _shutdownThread.Join();
+            }
             Dispose(true);
             GC.SuppressFinalize(this);
         }
 
         protected virtual void Dispose(bool disposing)
         {
-            if (disposing && _shutdownThread.IsAlive && _shutdownEvent.WaitOne(0))
-            {
-                _shutdownThread.Join();
-            }
         }
     }
 
