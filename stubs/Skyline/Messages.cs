@@ -11,7 +11,6 @@ namespace NationalInstruments.Skyline.SkylineMessageLibrary.MessageObjects
     public class Workspace
     {
         public string Id { get; set; }
-        public string Name { get; set; }
     }
 }
 
@@ -82,24 +81,13 @@ namespace NationalInstruments.Skyline.SkylineMessageLibrary.TagInfoMessages
 {
     public class TagInfoQueryTagsRequest : RequestMessage
     {
+        /// <summary>Only the paths are read here; the rest narrows queries that the service does not make.</summary>
         public TagInfoQueryTagsRequest(List<string> paths, List<string> keywords, Dictionary<string, string> properties, int skip, int take, bool includeValues, List<string> workspaces)
         {
             Paths = paths;
-            Keywords = keywords;
-            Properties = properties;
-            Skip = skip;
-            Take = take;
-            IncludeValues = includeValues;
-            Workspaces = workspaces;
         }
 
         public List<string> Paths { get; }
-        public List<string> Keywords { get; }
-        public Dictionary<string, string> Properties { get; }
-        public int Skip { get; }
-        public int Take { get; }
-        public bool IncludeValues { get; }
-        public List<string> Workspaces { get; }
     }
 
     public class TagInfoQueryTagsResponse : Message
@@ -132,16 +120,13 @@ namespace NationalInstruments.Skyline.SkylineMessageLibrary.TagCurrentValueMessa
 {
     public class TagCvQueryCurrentValuesByPathRequest : RequestMessage
     {
+        /// <summary>Only the paths are read here.</summary>
         public TagCvQueryCurrentValuesByPathRequest(List<string> paths, bool includeAggregates, List<string> workspaces)
         {
             Paths = paths;
-            IncludeAggregates = includeAggregates;
-            Workspaces = workspaces;
         }
 
         public List<string> Paths { get; }
-        public bool IncludeAggregates { get; }
-        public List<string> Workspaces { get; }
     }
 
     public class TagCvQueryCurrentValuesByPathResponse : Message
@@ -248,34 +233,19 @@ namespace NationalInstruments.Skyline.Alarms.AlarmInstanceMessages
 
     public class AlarmInstanceCreateOrUpdateRequest : RequestMessage
     {
+        /// <summary>Only the transition, alarm id, display name and description are read here.</summary>
         public AlarmInstanceCreateOrUpdateRequest(AlarmTransition transition, string alarmId, string channel, List<string> keywords, string resourceType, string createdBy, string workspace, string displayName, string description, Dictionary<string, string> properties, List<string> notificationStrategyIds, string instanceId)
         {
             Transition = transition;
             AlarmId = alarmId;
-            Channel = channel;
-            Keywords = keywords;
-            ResourceType = resourceType;
-            CreatedBy = createdBy;
-            Workspace = workspace;
             DisplayName = displayName;
             Description = description;
-            Properties = properties;
-            NotificationStrategyIds = notificationStrategyIds;
-            InstanceId = instanceId;
         }
 
         public AlarmTransition Transition { get; }
         public string AlarmId { get; }
-        public string Channel { get; }
-        public List<string> Keywords { get; }
-        public string ResourceType { get; }
-        public string CreatedBy { get; }
-        public string Workspace { get; }
         public string DisplayName { get; }
         public string Description { get; }
-        public Dictionary<string, string> Properties { get; }
-        public List<string> NotificationStrategyIds { get; }
-        public string InstanceId { get; }
     }
 
     public class AlarmInstanceCreateOrUpdateResponse : Message

@@ -201,7 +201,7 @@ namespace NationalInstruments.Skyline.SkylineUtilities.Auth
     /// </summary>
     internal class UserServicesFacade : IUserServicesFacade
     {
-        private static readonly Workspace DefaultWorkspace = new Workspace { Id = "2a8b3e4c-0d5f-4e61-9a7b-8c9d0e1f2a3b", Name = "Default" };
+        private static readonly Workspace DefaultWorkspace = new Workspace { Id = "2a8b3e4c-0d5f-4e61-9a7b-8c9d0e1f2a3b" };
         private static readonly ConcurrentDictionary<string, AuthPolicy[]> SessionKeys = new ConcurrentDictionary<string, AuthPolicy[]>();
 
         public Workspace GetGlobalDefaultWorkspace(string apiKey) => DefaultWorkspace;

@@ -231,6 +231,7 @@ namespace CloudConnectorTests
             _fixture.Host.Execute("message dropped not relayed");
             _fixture.Host.Execute("message relay first text");
             ServiceFixture.WaitFor(() => _fixture.Cloud.Messages("cloud-key-8").Count == 1, "the first message");
+            Assert.Equal(("relay", "first text"), _fixture.Cloud.Messages("cloud-key-8").Single());
             _fixture.RestartCloud(ServiceFixture.CloudKeys);
             _fixture.Host.Execute("message relay second");
             ServiceFixture.WaitFor(() => _fixture.Cloud.Messages("cloud-key-8").Count == 1, "the message after the restart");
@@ -244,33 +245,35 @@ namespace CloudConnectorTests
             var id = _fixture.CreateSession("alarms", "cloud-key-9");
             _fixture.Request($"CreatePublishedTopics {id} {{\"topics\":[\"burst\"]}}");
 
+            var from = _fixture.Output.Length;
             for (var i = 0; i < 10 * ServiceFixture.BufferSize; i++)
             {
                 _fixture.Host.Execute($"message burst {i}");
             }
-            WaitForAlarm("SET", $"BufferOverflow.{id}");
-            WaitForAlarm("CLEAR", $"BufferOverflow.{id}");
+            WaitForAlarm("SET", $"BufferOverflow.{id}", ref from);
+            WaitForAlarm("CLEAR", $"BufferOverflow.{id}", ref from);
             Assert.InRange(_fixture.Cloud.Messages("cloud-key-9").Count, 1, 10 * ServiceFixture.BufferSize - 1);
 
             _fixture.RestartCloud(ServiceFixture.CloudKeys.Where(x => x != "cloud-key-9").ToArray());
+            from = _fixture.Output.Length;
             _fixture.Host.Execute("message burst refused");
-            Assert.Contains("Unauthorized", WaitForAlarm("SET", $"SystemLinkCloudError.{id}"));
+            Assert.Contains("Unauthorized", WaitForAlarm("SET", $"SystemLinkCloudError.{id}", ref from));
             _fixture.RestartCloud(ServiceFixture.CloudKeys);
             _fixture.Host.Execute("message burst accepted");
-            WaitForAlarm("CLEAR", $"SystemLinkCloudError.{id}");
+            WaitForAlarm("CLEAR", $"SystemLinkCloudError.{id}", ref from);
             Assert.Equal(("burst", "accepted"), _fixture.Cloud.Messages("cloud-key-9").Single());
         }
 
-        /// <summary>Waits for this transition of the alarm after its last other transition, and gives its line.</summary>
-        private string WaitForAlarm(string transition, string alarm)
+        /// <summary>Waits for this transition of the alarm past <paramref name="from"/>, moves it past that line and gives the line.</summary>
+        private string WaitForAlarm(string transition, string alarm, ref int from)
         {
-            string line = null;
-            ServiceFixture.WaitFor(() =>
-            {
-                line = _fixture.Output.Split('\n').LastOrDefault(x => x.StartsWith("alarm ") && x.Contains($" CloudConnector.{alarm} "));
-                return line?.StartsWith($"alarm {transition} ") == true;
-            }, $"{transition} {alarm}");
-            return line;
+            var start = $"alarm {transition} CloudConnector.{alarm} ";
+            var searchFrom = from;
+            var index = -1;
+            string output = null;
+            ServiceFixture.WaitFor(() => (index = (output = _fixture.Output).IndexOf(start, searchFrom, System.StringComparison.Ordinal)) >= 0, start);
+            from = output.IndexOf('\n', index);
+            return output.Substring(index, from - index);
         }
 
         [Fact]
