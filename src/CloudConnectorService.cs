@@ -136,12 +136,12 @@ namespace NationalInstruments.Skyline.CloudConnector
                 return setupError;
             }
 
+            _linkGenerator?.Dispose();
             _linkGenerator = new WebServerLinkGenerator();
 
             // This runs only after the database initialises. It rebuilds sessions and publishers
-            // from the stored records.
-            InitializeFromDatabase();
-            return null;
+            // from the stored records, and a failed read is returned as the configuration error.
+            return InitializeFromDatabase();
         }
 
         protected override void GoLive()
@@ -156,18 +156,35 @@ namespace NationalInstruments.Skyline.CloudConnector
         }
 
         [SuppressMessage("Globalization", "CA1305:Specify IFormatProvider", Justification = "Suppressed to enable code analysis ruleset. Evaluate and potentially fix.")]
-        private void InitializeFromDatabase()
+        private Error InitializeFromDatabase()
         {
+            // A later configuration pass replaces the sessions that an earlier pass loaded, and
+            // GoLive starts them again.
+            foreach (var session in _sessions)
+            {
+                session.TagsPublisher?.Dispose();
+                session.TopicPublisher?.Dispose();
+            }
+            _sessions.Clear();
+
             // Sessions must be loaded first, because both publisher loops below attach to sessions
             // by CloudSessionId.
-            _database.GetSessions(out IEnumerable<CloudSessionModel> sessions, _requestCancellation.Token);
+            var error = _database.GetSessions(out IEnumerable<CloudSessionModel> sessions, _requestCancellation.Token);
+            if (error != null)
+            {
+                return error;
+            }
             foreach (var model in sessions)
             {
                 var session = new Session(model);
                 _sessions.Add(session);
             }
 
-            _database.GetTagPublishers(out IEnumerable<TagPublisherModel> publishers, _requestCancellation.Token);
+            error = _database.GetTagPublishers(out IEnumerable<TagPublisherModel> publishers, _requestCancellation.Token);
+            if (error != null)
+            {
+                return error;
+            }
             foreach (var model in publishers)
             {
                 var sessionId = model.CloudSessionId;
@@ -184,7 +201,11 @@ namespace NationalInstruments.Skyline.CloudConnector
                 session.TagsPublisher = publisher;
             }
 
-            _database.GetTopicPublisherModels(out IEnumerable<TopicPublisherModel> topicPublisherModels, _requestCancellation.Token);
+            error = _database.GetTopicPublisherModels(out IEnumerable<TopicPublisherModel> topicPublisherModels, _requestCancellation.Token);
+            if (error != null)
+            {
+                return error;
+            }
             foreach (var model in topicPublisherModels)
             {
                 var sessionId = model.CloudSessionId;
@@ -198,6 +219,7 @@ namespace NationalInstruments.Skyline.CloudConnector
                 var publisher = new TopicPublisher(session, this, model);
                 session.TopicPublisher = publisher;
             }
+            return null;
         }
 
         protected override void Shutdown()
@@ -265,7 +287,6 @@ namespace NationalInstruments.Skyline.CloudConnector
 
             // Records are saved in this order: session, then tag publisher, then topic publisher.
             // The first error stops the sequence and is returned to the caller.
-            _sessions.Add(cloudSession);
             var error = _database.SaveSessions(new List<CloudSessionModel> { cloudSession.CreateModel() }, _requestCancellation.Token);
             if (error != null)
             {
@@ -287,7 +308,9 @@ namespace NationalInstruments.Skyline.CloudConnector
                 return null;
             }
 
-            // Only the tag publisher is started here, after all three records are saved.
+            // The session goes live, and only the tag publisher is started here, after all three
+            // records are saved.
+            _sessions.Add(cloudSession);
             cloudSession.TagsPublisher.StartPublishing();
 
             return cloudSession.GetCloudSession();
@@ -667,11 +690,13 @@ namespace NationalInstruments.Skyline.CloudConnector
             {
                 _requestCancellation.Cancel();
                 _httpHandler.Dispose();
-                _linkGenerator.Dispose();
+                // A configuration that failed or stopped part way leaves no link generator, or
+                // sessions without their publishers.
+                _linkGenerator?.Dispose();
                 foreach (var session in _sessions)
                 {
-                    session.TagsPublisher.Dispose();
-                    session.TopicPublisher.Dispose();
+                    session.TagsPublisher?.Dispose();
+                    session.TopicPublisher?.Dispose();
                 }
                 // The token source is disposed last, because the cancellation above and any
                 // in-flight database calls still use its token.

@@ -118,9 +118,10 @@ namespace NationalInstruments.Skyline.CloudConnector
             {
                 var connectionsTask = _database.GetCollection<CloudSessionModel>(CloudSessionsCollectionName).FindAsync(Builders<CloudSessionModel>.Filter.Where(s => s.Id != string.Empty), null, cancellationTokenToken);
                 // Waiting with the token makes a cancel surface as OperationCanceledException,
-                // which maps to OperationCanceled below. ToList then pulls the whole cursor into
-                // memory.
-                connectionsTask.Wait(cancellationTokenToken);
+                // which maps to OperationCanceled below, and a failed find rethrows the driver's
+                // own exception, unwrapped, so it maps to DatabaseError. ToList then pulls the
+                // whole cursor into memory.
+                connectionsTask.WaitAsync(cancellationTokenToken).GetAwaiter().GetResult();
                 info = connectionsTask.Result.ToList();
             }
             catch (Exception e) when (e is MongoException || e is TimeoutException)
@@ -147,7 +148,7 @@ namespace NationalInstruments.Skyline.CloudConnector
                 var filter = Builders<CloudSessionModel>.Filter.Where(x => x.Id == connection.Id);
                 var updateName = Builders<CloudSessionModel>.Update.Set(x => x.Name, connection.Name);
 
-                documents.UpdateOne(filter, updateName);
+                documents.UpdateOne(filter, updateName, null, cancellationTokenToken);
             }
             catch (Exception e) when (e is MongoException || e is TimeoutException)
             {
@@ -221,7 +222,7 @@ namespace NationalInstruments.Skyline.CloudConnector
             try
             {
                 var tagPublishersTask = _database.GetCollection<TagPublisherModel>(TagPublishersCollectionName).FindAsync(Builders<TagPublisherModel>.Filter.Where(s => s.Id != string.Empty), null, cancellationTokenToken);
-                tagPublishersTask.Wait(cancellationTokenToken);
+                tagPublishersTask.WaitAsync(cancellationTokenToken).GetAwaiter().GetResult();
                 info = tagPublishersTask.Result.ToList();
             }
             catch (Exception e) when (e is MongoException || e is TimeoutException)
@@ -252,7 +253,7 @@ namespace NationalInstruments.Skyline.CloudConnector
                 // The three sets are combined into one update, so all three fields change together
                 // in a single write to one document rather than in three separate writes.
                 var updateAll = Builders<TagPublisherModel>.Update.Combine(new List<UpdateDefinition<TagPublisherModel>> { updateKeywordsToAdd, updatePropertiesToAdd, updateFilter});
-                documents.UpdateOne(filter, updateAll);
+                documents.UpdateOne(filter, updateAll, null, cancellationTokenToken);
             }
             catch (Exception e) when (e is MongoException || e is TimeoutException)
             {
@@ -325,7 +326,7 @@ namespace NationalInstruments.Skyline.CloudConnector
             try
             {
                 var topicPublishersTask = _database.GetCollection<TopicPublisherModel>(TopicPublisherCollectionName).FindAsync(Builders<TopicPublisherModel>.Filter.Where(s => s.Id != string.Empty), null, cancellationTokenToken);
-                topicPublishersTask.Wait(cancellationTokenToken);
+                topicPublishersTask.WaitAsync(cancellationTokenToken).GetAwaiter().GetResult();
                 info = topicPublishersTask.Result.ToList();
             }
             catch (Exception e) when (e is MongoException || e is TimeoutException)
@@ -351,7 +352,7 @@ namespace NationalInstruments.Skyline.CloudConnector
                 var documents = _database.GetCollection<TopicPublisherModel>(TopicPublisherCollectionName);
                 var filter = Builders<TopicPublisherModel>.Filter.Where(x => x.Id == topicPublisher.Id);
                 var updateTopics = Builders<TopicPublisherModel>.Update.Set(x => x.Topics, topicPublisher.Topics);
-                documents.UpdateOne(filter, updateTopics);
+                documents.UpdateOne(filter, updateTopics, null, cancellationTokenToken);
             }
             catch (Exception e) when (e is MongoException || e is TimeoutException)
             {

@@ -217,9 +217,9 @@ namespace NationalInstruments.Skyline.CloudConnector
             }
 
             // First values are fetched once, when a tag enters the set. After that, values arrive
-            // only through HandleTagIngested.
+            // only through HandleTagIngested. They join any first values not yet posted.
             var currentValues = _serviceInstance.QueryTagCurrentValues(tagsBeingPublishedFirstTime);
-            _currentValuesOfTagsBeingPublishedFirstTime.Write(currentValues);
+            _currentValuesOfTagsBeingPublishedFirstTime.AddRange(currentValues);
         }
 
         // SystemLink Enterprise Client Integration
@@ -271,8 +271,9 @@ namespace NationalInstruments.Skyline.CloudConnector
                 {
                     tag.Properties = new Dictionary<string, string>();
                 }
+                // A configured property replaces the tag's own property of the same key.
                 tagObject.Add("properties",
-                    tag.Properties.Concat(_propertiesToAdd.GetCopy()).ToDictionary(x => x.Key, x => x.Value));
+                    tag.Properties.Concat(_propertiesToAdd.GetCopy()).GroupBy(x => x.Key).ToDictionary(x => x.Key, x => x.Last().Value));
                 tagObjects.Add(tagObject);
             }
             var updateBody = new Dictionary<string, object>()
@@ -345,9 +346,8 @@ namespace NationalInstruments.Skyline.CloudConnector
         {
             _updateTaskCancellationToken.Cancel();
             // Wait blocks until the loop notices cancellation, which can take up to the one-second
-            // delay plus any request in flight. StartPublishing must have run first, because
-            // _updateTask is only assigned there.
-            _updateTask.Wait();
+            // delay plus any request in flight. There is no loop when StartPublishing never ran.
+            _updateTask?.Wait();
             if (disposing)
             {
                 _keywordsToAdd.Dispose();
@@ -358,7 +358,7 @@ namespace NationalInstruments.Skyline.CloudConnector
                 _ingestionUpdates.Dispose();
                 _tagsToDelete.Dispose();
                 _client.Dispose();
-                _updateTask.Dispose();
+                _updateTask?.Dispose();
                 _updateTaskCancellationToken.Dispose();
             }
         }

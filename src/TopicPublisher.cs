@@ -242,6 +242,7 @@ namespace NationalInstruments.Skyline.CloudConnector
             // If the session is not found, generate another temporary token and retry that request
             if (cloudResponse.StatusCode == HttpStatusCode.NotFound)
             {
+                cloudResponse.Dispose();
                 await GetNewTokenAsync().ConfigureAwait(false);
                 cloudResponse = await PublishMessageAsync(topic, message).ConfigureAwait(false);
             }
@@ -291,7 +292,7 @@ namespace NationalInstruments.Skyline.CloudConnector
 
             var postMessagesServiceUrl = _service.MessageApiBaseAddress + "/nimessage/v1/sessions";
 
-            var cloudResponse = await _client.PostAsync(new Uri(postMessagesServiceUrl), content).ConfigureAwait(false);
+            using var cloudResponse = await _client.PostAsync(new Uri(postMessagesServiceUrl), content).ConfigureAwait(false);
             if (cloudResponse.StatusCode == HttpStatusCode.OK)
             {
                 var responseContent = await cloudResponse.Content.ReadAsStringAsync().ConfigureAwait(false);
@@ -410,7 +411,22 @@ namespace NationalInstruments.Skyline.CloudConnector
                 }
                 else
                 {
-                    var response = await CheckSessionAndPublishMessageAsync(msg).ConfigureAwait(false);
+                    HttpResponseMessage sent;
+                    try
+                    {
+                        sent = await CheckSessionAndPublishMessageAsync(msg).ConfigureAwait(false);
+                    }
+                    #pragma warning disable CA1031 // Do not catch general exception types
+                    catch (Exception e)
+                    {
+                        // A send that throws (the cloud unreachable, a malformed token reply) loses
+                        // this message as a refused one is lost, and the loop goes on.
+                        _service.LogMessage($"Error occured while publishing the message to cloud.{e.Message}");
+                        await Task.Delay(20).ConfigureAwait(continueOnCapturedContext: false);
+                        continue;
+                    }
+                    #pragma warning restore CA1031 // Do not catch general exception types
+                    using var response = sent;
                     // A message that fails to publish, even after the retry, is not put back in
                     // the buffer. The next message is tried after the delay.
                     if (response.StatusCode != HttpStatusCode.OK)
@@ -459,10 +475,11 @@ namespace NationalInstruments.Skyline.CloudConnector
         /// from explicit disposal or finalization.</param>
         protected virtual void Dispose(bool disposing)
         {
-            // Cancellation only sets the flag that the publish loop checks on each pass. Wait
-            // blocks until the current publish or 20 ms delay finishes and the loop exits.
+            // Cancellation only sets the flag that the publish loop checks on each pass. WaitAny
+            // blocks until the current publish or 20 ms delay finishes and the loop exits, and
+            // does not rethrow a fault of the loop, so the members below are still disposed.
             _cancelPublishing.Cancel();
-            _publishTask.Wait();
+            Task.WaitAny(_publishTask);
 
             // Managed members are disposed only on explicit disposal, and only after the publish
             // task has stopped using them.

@@ -28,7 +28,6 @@ namespace Stubs.ServiceHost
         private CompositionContainer _container;
         private ManagedServiceBase _service;
         private string _serviceName;
-        private bool _live;
 
         public ServiceHost(TextWriter output)
         {
@@ -85,8 +84,7 @@ namespace Stubs.ServiceHost
             }
             _serviceName = (string)export.Metadata["ServiceName"];
             _service = export.Value;
-            _live = _service.CurrentState == ServiceState.Live;
-            return _live;
+            return _service.CurrentState == ServiceState.Live;
         }
 
         /// <summary>Runs one command line and gives what it answers.</summary>
@@ -117,15 +115,12 @@ namespace Stubs.ServiceHost
 
         /// <summary>
         /// Sets the shutdown event and disposes the container, which lets the service shut down and
-        /// disposes it. A service that never went live is left as it is.
+        /// disposes it, live or not.
         /// </summary>
         public void Dispose()
         {
             _shutdownEvent.Set();
-            if (_live)
-            {
-                _container.Dispose();
-            }
+            _container?.Dispose();
         }
     }
 }

@@ -5,6 +5,7 @@ using Stubs.Mongo;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
+using System.Threading;
 using Xunit;
 
 namespace CloudConnectorTests
@@ -43,9 +44,12 @@ namespace CloudConnectorTests
             Assert.Equal(0, first.Exit().ExitCode);
 
             var second = new HostProcess(config);
-            var sessions = second.Ask("GetCloudSessions").Body;
             var tags = second.Ask($"GetPublishedTags {kept}").Body;
             var topics = second.Ask($"GetPublishedTopics {kept}").Body;
+            // A session that the database does not take is not kept either.
+            mongo.Stop();
+            Assert.Equal(HttpStatusCode.InternalServerError, second.Ask("CreateCloudSession {\"name\":\"unsaved\",\"apiKey\":\"restart-key\"}").Status);
+            var sessions = second.Ask("GetCloudSessions").Body;
             var (exitCode, _, trace) = second.Exit();
 
             Assert.Equal(0, exitCode);
@@ -70,9 +74,14 @@ namespace CloudConnectorTests
                 ["Mongo.Password"] = "wrong",
             };
 
-            var error = new CloudConnectorServiceDatabase().Initialize(new TraceLogger("test"), section);
+            var database = new CloudConnectorServiceDatabase();
+            var error = database.Initialize(new TraceLogger("test"), section);
 
             Assert.Equal("InvalidConfiguration", error?.Code.Name);
+            // The database stays assigned after the failed probe, so each read meets the refusal.
+            Assert.Equal("DatabaseError", database.GetSessions(out _, CancellationToken.None)?.Code.Name);
+            Assert.Equal("DatabaseError", database.GetTagPublishers(out _, CancellationToken.None)?.Code.Name);
+            Assert.Equal("DatabaseError", database.GetTopicPublisherModels(out _, CancellationToken.None)?.Code.Name);
         }
     }
 }

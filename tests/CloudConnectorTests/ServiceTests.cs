@@ -1,8 +1,13 @@
+using NationalInstruments.Skyline.MessageBus;
+using NationalInstruments.Skyline.SkylineMessageLibrary.TagInfoMessages;
+using NationalInstruments.Skyline.SkylineMessageLibrary.TagMessageObjects;
 using NationalInstruments.Skyline.SkylineUtilities.Auth;
 using Newtonsoft.Json.Linq;
 using Stubs.ServiceHost;
+using System.Collections.Generic;
 using System.Linq;
 using System.Net;
+using System.Threading;
 using Xunit;
 
 namespace CloudConnectorTests
@@ -143,6 +148,13 @@ namespace CloudConnectorTests
             Assert.Equal("lab", tag.Properties["site.$name"]);
             Assert.True(tag.Properties.ContainsKey("SystemLinkServerURL"));
             Assert.Equal("4.5", _fixture.Cloud.Values("cloud-key-4")["change.a"].Value);
+
+            // A tag that holds a configured property itself is sent with the configured value.
+            var workspace = new UserServicesFacadeFactory(null).Create().GetGlobalDefaultWorkspace(null).Id;
+            var ownProperty = new Tag { Path = "change.b", Type = "INT", Workspace = workspace, Properties = new Dictionary<string, string> { ["site.$name"] = "own" } };
+            new MessageService().Broadcast(new TagInfoTagMetadataUpdatedBroadcast { UpdatedTag = ownProperty }.ToGenericMessage());
+            ServiceFixture.WaitFor(() => _fixture.Cloud.Tags("cloud-key-4").ContainsKey("change.b"), "the tag with its own property");
+            Assert.Equal("lab", _fixture.Cloud.Tags("cloud-key-4")["change.b"].Properties["site.$name"]);
         }
 
         [Fact]
@@ -232,6 +244,10 @@ namespace CloudConnectorTests
             _fixture.Host.Execute("message relay first text");
             ServiceFixture.WaitFor(() => _fixture.Cloud.Messages("cloud-key-8").Count == 1, "the first message");
             Assert.Equal(("relay", "first text"), _fixture.Cloud.Messages("cloud-key-8").Single());
+            // A message that cannot reach the cloud is lost, and the relay goes on.
+            _fixture.Cloud.Stop();
+            _fixture.Host.Execute("message relay unsent");
+            Thread.Sleep(1000);
             _fixture.RestartCloud(ServiceFixture.CloudKeys);
             _fixture.Host.Execute("message relay second");
             ServiceFixture.WaitFor(() => _fixture.Cloud.Messages("cloud-key-8").Count == 1, "the message after the restart");
