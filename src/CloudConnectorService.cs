@@ -162,8 +162,7 @@ namespace NationalInstruments.Skyline.CloudConnector
             // GoLive starts them again.
             foreach (var session in _sessions)
             {
-                session.TagsPublisher?.Dispose();
-                session.TopicPublisher?.Dispose();
+                session.Dispose();
             }
             _sessions.Clear();
 
@@ -695,8 +694,7 @@ namespace NationalInstruments.Skyline.CloudConnector
                 _linkGenerator?.Dispose();
                 foreach (var session in _sessions)
                 {
-                    session.TagsPublisher?.Dispose();
-                    session.TopicPublisher?.Dispose();
+                    session.Dispose();
                 }
                 // The token source is disposed last, because the cancellation above and any
                 // in-flight database calls still use its token.

@@ -74,13 +74,13 @@ namespace NationalInstruments.Skyline.CloudConnector
       }
 
       /// <summary>
-      /// Both publishers must be set here. If the first Dispose call throws, TopicPublisher is not
-      /// disposed.
+      /// A publisher that a configuration stopping part way never set is skipped. If the first
+      /// Dispose call throws, TopicPublisher is not disposed.
       /// </summary>
       public void Dispose(bool disposing)
       {
-         TagsPublisher.Dispose();
-         TopicPublisher.Dispose();
+         TagsPublisher?.Dispose();
+         TopicPublisher?.Dispose();
       }
    }
 }
