@@ -27,7 +27,7 @@ namespace NationalInstruments.Skyline.CloudConnector
         /// </summary>
         private const string CloudSessionsCollectionName = "CloudSessions";
         private const string TagPublishersCollectionName = "TagPublishers";
-        private const string TopicPublisherCollectionName = "TopicPublishers";
+        private const string TopicPublishersCollectionName = "TopicPublishers";
 
         /// <summary>
         /// Returns null on success and an Error otherwise. A null config section, an empty
@@ -82,14 +82,14 @@ namespace NationalInstruments.Skyline.CloudConnector
         /// the earlier ones stay stored, so a failed save can be partial. An empty list writes
         /// nothing and returns null.
         /// </summary>
-        internal Error SaveSessions(List<CloudSessionModel> connections, CancellationToken cancellationTokenToken)
+        internal Error SaveSessions(List<CloudSessionModel> connections, CancellationToken cancellationToken)
         {
             try
             {
                 var documents = _database.GetCollection<CloudSessionModel>(CloudSessionsCollectionName);
                 foreach(CloudSessionModel connection in connections)
                 {
-                    documents.InsertOne(connection, null, cancellationTokenToken);
+                    documents.InsertOne(connection, null, cancellationToken);
                 }
             }
             catch (Exception e) when (e is MongoException || e is TimeoutException)
@@ -108,7 +108,7 @@ namespace NationalInstruments.Skyline.CloudConnector
         /// <summary>
         /// Lists every stored session. An empty collection yields an empty list with a null Error.
         /// </summary>
-        internal Error GetSessions(out IEnumerable<CloudSessionModel> info, CancellationToken cancellationTokenToken)
+        internal Error GetSessions(out IEnumerable<CloudSessionModel> info, CancellationToken cancellationToken)
         {
             // Set first so that every error path leaves info as null. Callers must check the
             // returned Error before using info.
@@ -116,12 +116,12 @@ namespace NationalInstruments.Skyline.CloudConnector
 
             try
             {
-                var connectionsTask = _database.GetCollection<CloudSessionModel>(CloudSessionsCollectionName).FindAsync(Builders<CloudSessionModel>.Filter.Where(s => s.Id != string.Empty), null, cancellationTokenToken);
+                var connectionsTask = _database.GetCollection<CloudSessionModel>(CloudSessionsCollectionName).FindAsync(Builders<CloudSessionModel>.Filter.Where(s => s.Id != string.Empty), null, cancellationToken);
                 // Waiting with the token makes a cancel surface as OperationCanceledException,
                 // which maps to OperationCanceled below, and a failed find rethrows the driver's
                 // own exception, unwrapped, so it maps to DatabaseError. ToList then pulls the
                 // whole cursor into memory.
-                connectionsTask.WaitAsync(cancellationTokenToken).GetAwaiter().GetResult();
+                connectionsTask.WaitAsync(cancellationToken).GetAwaiter().GetResult();
                 info = connectionsTask.Result.ToList();
             }
             catch (Exception e) when (e is MongoException || e is TimeoutException)
@@ -140,7 +140,7 @@ namespace NationalInstruments.Skyline.CloudConnector
         /// Matches by Id and rewrites only Name; other fields in the model are ignored. If no
         /// document has that Id, nothing changes and the method still returns null.
         /// </summary>
-        internal Error UpdateSession(CloudSessionModel connection, CancellationToken cancellationTokenToken)
+        internal Error UpdateSession(CloudSessionModel connection, CancellationToken cancellationToken)
         {
             try
             {
@@ -148,7 +148,7 @@ namespace NationalInstruments.Skyline.CloudConnector
                 var filter = Builders<CloudSessionModel>.Filter.Where(x => x.Id == connection.Id);
                 var updateName = Builders<CloudSessionModel>.Update.Set(x => x.Name, connection.Name);
 
-                documents.UpdateOne(filter, updateName, null, cancellationTokenToken);
+                documents.UpdateOne(filter, updateName, null, cancellationToken);
             }
             catch (Exception e) when (e is MongoException || e is TimeoutException)
             {
@@ -165,13 +165,13 @@ namespace NationalInstruments.Skyline.CloudConnector
         /// <summary>
         /// Deletes at most one document with the matching Id. A missing Id is not an error.
         /// </summary>
-        internal Error RemoveSession(CloudSessionModel connection, CancellationToken cancellationTokenToken)
+        internal Error RemoveSession(CloudSessionModel connection, CancellationToken cancellationToken)
         {
             try
             {
                 var documents = _database.GetCollection<CloudSessionModel>(CloudSessionsCollectionName);
                 var filter = Builders<CloudSessionModel>.Filter.Where(x => x.Id == connection.Id);
-                documents.DeleteOne(filter, cancellationTokenToken);
+                documents.DeleteOne(filter, cancellationToken);
             }
             catch (Exception e) when (e is MongoException || e is TimeoutException)
             {
@@ -188,14 +188,14 @@ namespace NationalInstruments.Skyline.CloudConnector
         /// <summary>
         /// Same partial-save rule as SaveSessions: inserts made before a failure are kept.
         /// </summary>
-        internal Error SaveTagPublishers(List<TagPublisherModel> tagPublishers, CancellationToken cancellationTokenToken)
+        internal Error SaveTagPublishers(List<TagPublisherModel> tagPublishers, CancellationToken cancellationToken)
         {
             try
             {
                 var documents = _database.GetCollection<TagPublisherModel>(TagPublishersCollectionName);
                 foreach (var tagPublisher in tagPublishers) 
                 {
-                    documents.InsertOne(tagPublisher, null, cancellationTokenToken);
+                    documents.InsertOne(tagPublisher, null, cancellationToken);
                 }
             }
             catch (Exception e) when (e is MongoException || e is TimeoutException)
@@ -215,14 +215,14 @@ namespace NationalInstruments.Skyline.CloudConnector
         /// Same contract as GetSessions: info is null on error and an empty list when nothing is
         /// stored.
         /// </summary>
-        internal Error GetTagPublishers(out IEnumerable<TagPublisherModel> info, CancellationToken cancellationTokenToken)
+        internal Error GetTagPublishers(out IEnumerable<TagPublisherModel> info, CancellationToken cancellationToken)
         {
             info = null;
 
             try
             {
-                var tagPublishersTask = _database.GetCollection<TagPublisherModel>(TagPublishersCollectionName).FindAsync(Builders<TagPublisherModel>.Filter.Where(s => s.Id != string.Empty), null, cancellationTokenToken);
-                tagPublishersTask.WaitAsync(cancellationTokenToken).GetAwaiter().GetResult();
+                var tagPublishersTask = _database.GetCollection<TagPublisherModel>(TagPublishersCollectionName).FindAsync(Builders<TagPublisherModel>.Filter.Where(s => s.Id != string.Empty), null, cancellationToken);
+                tagPublishersTask.WaitAsync(cancellationToken).GetAwaiter().GetResult();
                 info = tagPublishersTask.Result.ToList();
             }
             catch (Exception e) when (e is MongoException || e is TimeoutException)
@@ -241,7 +241,7 @@ namespace NationalInstruments.Skyline.CloudConnector
         /// Rewrites only the keywords, properties and filters of the matching publisher. Any other
         /// field keeps its stored value, and a missing Id returns null.
         /// </summary>
-        internal Error UpdateTagPublisher(TagPublisherModel tagPublisher, CancellationToken cancellationTokenToken)
+        internal Error UpdateTagPublisher(TagPublisherModel tagPublisher, CancellationToken cancellationToken)
         {
             try
             {
@@ -253,7 +253,7 @@ namespace NationalInstruments.Skyline.CloudConnector
                 // The three sets are combined into one update, so all three fields change together
                 // in a single write to one document rather than in three separate writes.
                 var updateAll = Builders<TagPublisherModel>.Update.Combine(new List<UpdateDefinition<TagPublisherModel>> { updateKeywordsToAdd, updatePropertiesToAdd, updateFilter});
-                documents.UpdateOne(filter, updateAll, null, cancellationTokenToken);
+                documents.UpdateOne(filter, updateAll, null, cancellationToken);
             }
             catch (Exception e) when (e is MongoException || e is TimeoutException)
             {
@@ -270,13 +270,13 @@ namespace NationalInstruments.Skyline.CloudConnector
         /// <summary>
         /// Deletes at most one matching publisher; a missing Id still returns null.
         /// </summary>
-        internal Error RemoveTagPublisher(TagPublisherModel tagPublisher, CancellationToken cancellationTokenToken)
+        internal Error RemoveTagPublisher(TagPublisherModel tagPublisher, CancellationToken cancellationToken)
         {
             try
             {
                 var documents = _database.GetCollection<TagPublisherModel>(TagPublishersCollectionName);
                 var filter = Builders<TagPublisherModel>.Filter.Where(x => x.Id == tagPublisher.Id);
-                documents.DeleteOne(filter, cancellationTokenToken);
+                documents.DeleteOne(filter, cancellationToken);
             }
             catch (Exception e) when (e is MongoException || e is TimeoutException)
             {
@@ -293,14 +293,14 @@ namespace NationalInstruments.Skyline.CloudConnector
         /// <summary>
         /// Same partial-save rule as SaveSessions.
         /// </summary>
-        internal Error SaveTopicPublishers(List<TopicPublisherModel> topicPublishers, CancellationToken cancellationTokenToken)
+        internal Error SaveTopicPublishers(List<TopicPublisherModel> topicPublishers, CancellationToken cancellationToken)
         {
             try
             {
-                var documents = _database.GetCollection<TopicPublisherModel>(TopicPublisherCollectionName);
+                var documents = _database.GetCollection<TopicPublisherModel>(TopicPublishersCollectionName);
                 foreach (var topicPublisher in topicPublishers)
                 {
-                    documents.InsertOne(topicPublisher, null, cancellationTokenToken);
+                    documents.InsertOne(topicPublisher, null, cancellationToken);
                 }
             }
             catch (Exception e) when (e is MongoException || e is TimeoutException)
@@ -319,14 +319,14 @@ namespace NationalInstruments.Skyline.CloudConnector
         /// <summary>
         /// Same contract as GetSessions.
         /// </summary>
-        internal Error GetTopicPublisherModels(out IEnumerable<TopicPublisherModel> info, CancellationToken cancellationTokenToken)
+        internal Error GetTopicPublisherModels(out IEnumerable<TopicPublisherModel> info, CancellationToken cancellationToken)
         {
             info = null;
 
             try
             {
-                var topicPublishersTask = _database.GetCollection<TopicPublisherModel>(TopicPublisherCollectionName).FindAsync(Builders<TopicPublisherModel>.Filter.Where(s => s.Id != string.Empty), null, cancellationTokenToken);
-                topicPublishersTask.WaitAsync(cancellationTokenToken).GetAwaiter().GetResult();
+                var topicPublishersTask = _database.GetCollection<TopicPublisherModel>(TopicPublishersCollectionName).FindAsync(Builders<TopicPublisherModel>.Filter.Where(s => s.Id != string.Empty), null, cancellationToken);
+                topicPublishersTask.WaitAsync(cancellationToken).GetAwaiter().GetResult();
                 info = topicPublishersTask.Result.ToList();
             }
             catch (Exception e) when (e is MongoException || e is TimeoutException)
@@ -345,14 +345,14 @@ namespace NationalInstruments.Skyline.CloudConnector
         /// Replaces the whole Topics value of the matching publisher; it does not merge with the
         /// stored list. A missing Id returns null.
         /// </summary>
-        internal Error UpdateTopicPublisher(TopicPublisherModel topicPublisher, CancellationToken cancellationTokenToken)
+        internal Error UpdateTopicPublisher(TopicPublisherModel topicPublisher, CancellationToken cancellationToken)
         {
             try
             {
-                var documents = _database.GetCollection<TopicPublisherModel>(TopicPublisherCollectionName);
+                var documents = _database.GetCollection<TopicPublisherModel>(TopicPublishersCollectionName);
                 var filter = Builders<TopicPublisherModel>.Filter.Where(x => x.Id == topicPublisher.Id);
                 var updateTopics = Builders<TopicPublisherModel>.Update.Set(x => x.Topics, topicPublisher.Topics);
-                documents.UpdateOne(filter, updateTopics, null, cancellationTokenToken);
+                documents.UpdateOne(filter, updateTopics, null, cancellationToken);
             }
             catch (Exception e) when (e is MongoException || e is TimeoutException)
             {
@@ -369,13 +369,13 @@ namespace NationalInstruments.Skyline.CloudConnector
         /// <summary>
         /// Deletes at most one matching publisher; a missing Id still returns null.
         /// </summary>
-        internal Error RemoveTopicPublisher(TopicPublisherModel topicPublisher, CancellationToken cancellationTokenToken)
+        internal Error RemoveTopicPublisher(TopicPublisherModel topicPublisher, CancellationToken cancellationToken)
         {
             try
             {
-                var documents = _database.GetCollection<TopicPublisherModel>(TopicPublisherCollectionName);
+                var documents = _database.GetCollection<TopicPublisherModel>(TopicPublishersCollectionName);
                 var filter = Builders<TopicPublisherModel>.Filter.Where(x => x.Id == topicPublisher.Id);
-                documents.DeleteOne(filter, cancellationTokenToken);
+                documents.DeleteOne(filter, cancellationToken);
             }
             catch (Exception e) when (e is MongoException || e is TimeoutException)
             {
