@@ -32,7 +32,7 @@ namespace NationalInstruments.Skyline.CloudConnector
         private Session _session;
         private CloudConnectorService _serviceInstance;
         private Task _updateTask;
-        private CancellationTokenSource _updateTaskCancellationToken;
+        private CancellationTokenSource _updateTaskCancellation;
         private ListConcurrent<Tag> _updates;
         private ListConcurrent<CurrentValues> _currentValuesOfTagsBeingPublishedFirstTime;
         private ListConcurrent<UpdateWithAggregatesAndMetadata> _ingestionUpdates;
@@ -49,7 +49,7 @@ namespace NationalInstruments.Skyline.CloudConnector
             _keywordsToAdd.Write(model.TagKeywordsToAdd);
             _propertiesToAdd.Write(model.TagPropertiesToAdd);
             _filter = model.Filters;
-            _updateTaskCancellationToken = new CancellationTokenSource();
+            _updateTaskCancellation = new CancellationTokenSource();
             _updates = new ListConcurrent<Tag>();
             _currentValuesOfTagsBeingPublishedFirstTime = new ListConcurrent<CurrentValues>();
             _ingestionUpdates = new ListConcurrent<UpdateWithAggregatesAndMetadata>();
@@ -69,7 +69,7 @@ namespace NationalInstruments.Skyline.CloudConnector
             _keywordsToAdd.Add(SystemLinkServer);
             _propertiesToAdd = new DictionaryConcurrent<string, string>();
             _propertiesToAdd.AddOrUpdate(SystemLinkServerURL, _serviceInstance.GetServerURL());
-            _updateTaskCancellationToken = new CancellationTokenSource();
+            _updateTaskCancellation = new CancellationTokenSource();
             _updates = new ListConcurrent<Tag>();
             _currentValuesOfTagsBeingPublishedFirstTime = new ListConcurrent<CurrentValues>();
             _ingestionUpdates = new ListConcurrent<UpdateWithAggregatesAndMetadata>();
@@ -129,7 +129,7 @@ namespace NationalInstruments.Skyline.CloudConnector
             // queued for a definition update.
             _tags.Write(tagsToPublish.Select(x => x.Path).ToList());
             _updates.AddRange(tagsToPublish.ToList());
-            _updateTask = Task.Run(() => TagUpdateThreadCoreAsync(), _updateTaskCancellationToken.Token);
+            _updateTask = Task.Run(() => TagUpdateThreadCoreAsync(), _updateTaskCancellation.Token);
         }
 
         public Error UpdateModel(TagPublisherModel tagExportModel)
@@ -185,10 +185,9 @@ namespace NationalInstruments.Skyline.CloudConnector
 
         public void HandleTagDeleted(List<string> deletedTags)
         {
-            var tagsToDelete = new List<string>();
             // Only paths this publisher holds are queued for cloud deletion. Deletions of tags it
             // never published are ignored.
-            tagsToDelete = deletedTags.Where(x => _tags.Contains(x)).ToList();
+            var tagsToDelete = deletedTags.Where(x => _tags.Contains(x)).ToList();
             _tagsToDelete.AddRange(tagsToDelete);
             _tags.Remove(tagsToDelete);
         }
@@ -205,11 +204,11 @@ namespace NationalInstruments.Skyline.CloudConnector
         // Supress is safe as the chain of methods throws exceptions and dequeue value from a list is not critical.
         [SuppressMessage("NationalInstruments", "NI1017:ChainOfMethodsWithLambdas", 
             Justification = "Suppressed to enable code analysis ruleset.  Evaluate and potentially fix.")]
-        private void HandleCurrentValuesForTagsBeingPublishedFirstTime(IEnumerable<Tag> tagsToPublished)
+        private void HandleCurrentValuesForTagsBeingPublishedFirstTime(IEnumerable<Tag> tagsToPublish)
         {
             // Only paths not yet in _tags count as new. This call must run before _tags.Write, or
             // every tag would already be known and no first values would be sent.
-            var tagsBeingPublishedFirstTime = tagsToPublished.Where(x => !_tags.Contains(x.Path)).Select(x => x.Path)
+            var tagsBeingPublishedFirstTime = tagsToPublish.Where(x => !_tags.Contains(x.Path)).Select(x => x.Path)
                 .ToList();
             if (!tagsBeingPublishedFirstTime.Any())
             {
@@ -316,13 +315,13 @@ namespace NationalInstruments.Skyline.CloudConnector
                 dictionary[path].AddRange(values);
             }
             
-            var Update = dictionary.Select(x => new Update()
+            var tagUpdates = dictionary.Select(x => new Update()
             {
                 Path = x.Key,
                 Workspace = null,
                 Updates = x.Value
             });
-            return HttpUtility.SerializeObject(Update);
+            return HttpUtility.SerializeObject(tagUpdates);
         }
 
         private string TagSelectionJsonBody(List<string> tags, string selectionId)
@@ -344,7 +343,7 @@ namespace NationalInstruments.Skyline.CloudConnector
 
         protected virtual void Dispose(bool disposing)
         {
-            _updateTaskCancellationToken.Cancel();
+            _updateTaskCancellation.Cancel();
             // Wait blocks until the loop notices cancellation, which can take up to the one-second
             // delay plus any request in flight. There is no loop when StartPublishing never ran.
             _updateTask?.Wait();
@@ -359,13 +358,13 @@ namespace NationalInstruments.Skyline.CloudConnector
                 _tagsToDelete.Dispose();
                 _client.Dispose();
                 _updateTask?.Dispose();
-                _updateTaskCancellationToken.Dispose();
+                _updateTaskCancellation.Dispose();
             }
         }
 
         private bool CancelPublishing()
         {
-            return _updateTaskCancellationToken.Token.IsCancellationRequested;
+            return _updateTaskCancellation.Token.IsCancellationRequested;
         }
 
         

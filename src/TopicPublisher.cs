@@ -457,7 +457,7 @@ namespace NationalInstruments.Skyline.CloudConnector
 
         #endregion
 
-        #region dipose
+        #region Dispose
 
         /// <summary>
         /// Implements the <see cref="IDisposable"/> pattern.
