@@ -24,6 +24,7 @@ using NationalInstruments.Skyline.CloudConnector.Http;
 using NationalInstruments.Skyline.CloudConnector.Errors;
 using NationalInstruments.Web.ServerConfiguration.Utilities;
 using NationalInstruments.Skyline.CloudConnector.Model;
+using NationalInstruments.Internal;
 using Tag = NationalInstruments.Skyline.SkylineMessageLibrary.TagMessageObjects.Tag;
 
 namespace NationalInstruments.Skyline.CloudConnector
@@ -235,7 +236,7 @@ namespace NationalInstruments.Skyline.CloudConnector
         {
             return new RootEndpointResponse
             {
-                Version = "23.5.1.49187",
+                Version = NIAssemblyInfo.FileVersion,
                 V1 = new V1Operations(),
             };
         }
@@ -260,7 +261,7 @@ namespace NationalInstruments.Skyline.CloudConnector
         {
             // Each HTTP operation checks its own global policy action first. Unauthorised callers
             // get a response, and null is returned so no body is serialised.
-            if (!PolicyEvaluator.IsAllowed(ResourceId.Global, "cloudconnector:CreateSession", request.AuthResult.Policies))
+            if (!PolicyEvaluator.IsAllowed(ResourceId.Global, CloudConnectorPrivileges.CreateSession, request.AuthResult.Policies))
             {
                 request.SendResponse(new HttpResponse(new Error(WebServicesErrorCodes.Unauthorized)));
                 return null;
@@ -318,7 +319,7 @@ namespace NationalInstruments.Skyline.CloudConnector
         /// <inheritdoc/>
         public PartialSuccess DeleteCloudSessions(IHttpRequest request, [HttpRequestData] List<string> sessionIds)
         {
-            if (!PolicyEvaluator.IsAllowed(ResourceId.Global, "cloudconnector:DeleteSession", request.AuthResult.Policies))
+            if (!PolicyEvaluator.IsAllowed(ResourceId.Global, CloudConnectorPrivileges.DeleteSession, request.AuthResult.Policies))
             {
                 request.SendResponse(new HttpResponse(new Error(WebServicesErrorCodes.Unauthorized)));
                 return null;
@@ -395,7 +396,7 @@ namespace NationalInstruments.Skyline.CloudConnector
         /// <inheritdoc/>
         public PartialSuccess UpdateCloudSessions(IHttpRequest request, [HttpRequestData] List<UpdateCloudSession> updateSessionsData)
         {
-            if (!PolicyEvaluator.IsAllowed(ResourceId.Global, "cloudconnector:UpdateSession", request.AuthResult.Policies))
+            if (!PolicyEvaluator.IsAllowed(ResourceId.Global, CloudConnectorPrivileges.UpdateSession, request.AuthResult.Policies))
             {
                 request.SendResponse(new HttpResponse(new Error(WebServicesErrorCodes.Unauthorized)));
                 return null;
@@ -457,7 +458,7 @@ namespace NationalInstruments.Skyline.CloudConnector
         /// <inheritdoc/>
         public List<CloudSession> GetCloudSessions(IHttpRequest request)
         {
-            if (!PolicyEvaluator.IsAllowed(ResourceId.Global, "cloudconnector:ReadSession", request.AuthResult.Policies))
+            if (!PolicyEvaluator.IsAllowed(ResourceId.Global, CloudConnectorPrivileges.ReadSession, request.AuthResult.Policies))
             {
                 request.SendResponse(new HttpResponse(new Error(WebServicesErrorCodes.Unauthorized)));
                 return null;
@@ -470,7 +471,7 @@ namespace NationalInstruments.Skyline.CloudConnector
         {
             // Preview requires UpdateSession rather than ReadSession. It evaluates the filters
             // against the session without storing them.
-            if (!PolicyEvaluator.IsAllowed(ResourceId.Global, "cloudconnector:UpdateSession", request.AuthResult.Policies))
+            if (!PolicyEvaluator.IsAllowed(ResourceId.Global, CloudConnectorPrivileges.UpdateSession, request.AuthResult.Policies))
             {
                 request.SendResponse(new HttpResponse(new Error(WebServicesErrorCodes.Unauthorized)));
                 return null;
@@ -491,7 +492,7 @@ namespace NationalInstruments.Skyline.CloudConnector
         /// <inheritdoc/>
         public TagsResponse GetPublishedTags(IHttpRequest request, string id)
         {
-            if (!PolicyEvaluator.IsAllowed(ResourceId.Global, "cloudconnector:ReadSession", request.AuthResult.Policies))
+            if (!PolicyEvaluator.IsAllowed(ResourceId.Global, CloudConnectorPrivileges.ReadSession, request.AuthResult.Policies))
             {
                 request.SendResponse(new HttpResponse(new Error(WebServicesErrorCodes.Unauthorized)));
                 return null;
@@ -511,7 +512,7 @@ namespace NationalInstruments.Skyline.CloudConnector
         /// <inheritdoc/>
         public TopicsResponse GetPublishedTopics(IHttpRequest request, string id)
         {
-            if (!PolicyEvaluator.IsAllowed(ResourceId.Global, "cloudconnector:ReadSession", request.AuthResult.Policies))
+            if (!PolicyEvaluator.IsAllowed(ResourceId.Global, CloudConnectorPrivileges.ReadSession, request.AuthResult.Policies))
             {
                 request.SendResponse(new HttpResponse(new Error(WebServicesErrorCodes.Unauthorized)));
                 return null;
@@ -531,7 +532,7 @@ namespace NationalInstruments.Skyline.CloudConnector
         /// <inheritdoc/>
         public void ChangePublishedTags(IHttpRequest request, [HttpRequestData] TagExportInfo tagExportInfo, string id)
         {
-            if (!PolicyEvaluator.IsAllowed(ResourceId.Global, "cloudconnector:UpdateSession", request.AuthResult.Policies))
+            if (!PolicyEvaluator.IsAllowed(ResourceId.Global, CloudConnectorPrivileges.UpdateSession, request.AuthResult.Policies))
             {
                 request.SendResponse(new HttpResponse(new Error(WebServicesErrorCodes.Unauthorized)));
                 return;
@@ -573,7 +574,7 @@ namespace NationalInstruments.Skyline.CloudConnector
 
         public void CreatePublishedTopics(IHttpRequest request, [HttpRequestData] TopicsExportInfo topics, string id)
         {
-            if (!PolicyEvaluator.IsAllowed(ResourceId.Global, "cloudconnector:UpdateSession", request.AuthResult.Policies))
+            if (!PolicyEvaluator.IsAllowed(ResourceId.Global, CloudConnectorPrivileges.UpdateSession, request.AuthResult.Policies))
             {
                 request.SendResponse(new HttpResponse(new Error(WebServicesErrorCodes.Unauthorized)));
                 return;
@@ -672,7 +673,7 @@ namespace NationalInstruments.Skyline.CloudConnector
                 return;
             }
 
-            var deletedTags = msg.ToTagInfoDeletedTagsBroadcast().Tags;
+            var deletedTags = broadcast.Tags;
             foreach (var session in _sessions)
             {
                 session.TagsPublisher.HandleTagDeleted(deletedTags);

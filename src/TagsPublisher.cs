@@ -85,7 +85,7 @@ namespace NationalInstruments.Skyline.CloudConnector
             };
             // Only the status code is checked, so a request that fails to send surfaces as an
             // exception instead of false.
-            request.Headers.Add("X-NI-API-Key", _session.DecryptedApiKey);
+            request.Headers.Add(Constants.ApiKeyHeaderProperty, _session.DecryptedApiKey);
             var response = await _client.SendAsync(request).ConfigureAwait(false);
             return response.IsSuccessStatusCode;
         }
@@ -389,19 +389,19 @@ namespace NationalInstruments.Skyline.CloudConnector
                         // failed post is not retried; those definitions are sent again only when
                         // the tag is updated again.
                         var jsonBody = new StringContent(CreateOrUpdateTagJsonBody(_updates.GetCopyAndClear()), Encoding.UTF8, "application/json");
-                        jsonBody.Headers.Add("X-NI-API-Key", _session.DecryptedApiKey);
+                        jsonBody.Headers.Add(Constants.ApiKeyHeaderProperty, _session.DecryptedApiKey);
                         await _client.PostAsync(new Uri(_serviceInstance.TagApiBaseAddress + "/nitag/v2/update-tags"), jsonBody).ConfigureAwait(false);
                     }
                     if (_currentValuesOfTagsBeingPublishedFirstTime.Count() > 0 && !CancelPublishing())
                     {
                         var jsonBody = new StringContent(TagCurrentValuesJsonBody(_currentValuesOfTagsBeingPublishedFirstTime.GetCopyAndClear()), Encoding.UTF8, "application/json");
-                        jsonBody.Headers.Add("X-NI-API-Key", _session.DecryptedApiKey);
+                        jsonBody.Headers.Add(Constants.ApiKeyHeaderProperty, _session.DecryptedApiKey);
                         await _client.PostAsync(new Uri(_serviceInstance.TagApiBaseAddress + "/nitag/v2/update-current-values"), jsonBody).ConfigureAwait(false);
                     }
                     if (_ingestionUpdates.Count() > 0 && !CancelPublishing())
                     {
                         var jsonBody = new StringContent(IngestionTagValueJsonBody(_ingestionUpdates.GetCopyAndClear()), Encoding.UTF8, "application/json");
-                        jsonBody.Headers.Add("X-NI-API-Key", _session.DecryptedApiKey);
+                        jsonBody.Headers.Add(Constants.ApiKeyHeaderProperty, _session.DecryptedApiKey);
                         await _client.PostAsync(new Uri(_serviceInstance.TagApiBaseAddress + "/nitag/v2/update-current-values"), jsonBody).ConfigureAwait(false);
                     }
                     if (_tagsToDelete.Count() > 0 && !CancelPublishing())
@@ -410,7 +410,7 @@ namespace NationalInstruments.Skyline.CloudConnector
                         // the deleted paths, and then every tag in that selection is deleted.
                         var uniqueTagSelectionId = Guid.NewGuid().ToString();
                         var jsonBody = new StringContent(TagSelectionJsonBody(_tagsToDelete.GetCopyAndClear(), uniqueTagSelectionId), Encoding.UTF8, "application/json");
-                        jsonBody.Headers.Add("X-NI-API-Key", _session.DecryptedApiKey);
+                        jsonBody.Headers.Add(Constants.ApiKeyHeaderProperty, _session.DecryptedApiKey);
                         await _client.PostAsync(new Uri(_serviceInstance.TagApiBaseAddress + "/nitag/v2/selections"), jsonBody).ConfigureAwait(false);
                         var deleteUri = _serviceInstance.TagApiBaseAddress + "/nitag/v2/selections/" + uniqueTagSelectionId + "/tags";
                         var request = new HttpRequestMessage()
@@ -418,7 +418,7 @@ namespace NationalInstruments.Skyline.CloudConnector
                             RequestUri = new Uri(deleteUri),
                             Method = HttpMethod.Delete
                         };
-                        request.Headers.Add("X-NI-API-Key", _session.DecryptedApiKey);
+                        request.Headers.Add(Constants.ApiKeyHeaderProperty, _session.DecryptedApiKey);
                         await _client.SendAsync(request).ConfigureAwait(false);
                     }
 
